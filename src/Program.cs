@@ -33,110 +33,132 @@ namespace WebSocketsEchoServer
                 string Host = "";
                 string Origin = "";
 
-                // read websocket handshake from client
-                Byte[] bytes = new Byte[1024];
-                int length = ns.Read(bytes, 0, bytes.Length);
-                string data = Encoding.ASCII.GetString(bytes, 0, length).Replace("\r", "");
-                foreach (String line in data.Split('\n'))
+                try
                 {
-                  Console.WriteLine(line);
-
-                  int keyIndex = line.IndexOf(':');
-                  // Lines without a colon, or starting with one, such as the request line, are
-                  // ignored.
-                  if (keyIndex > 0)
+                  // read websocket handshake from client
+                  Byte[] bytes = new Byte[1024];
+                  int length = ns.Read(bytes, 0, bytes.Length);
+                  string data = Encoding.ASCII.GetString(bytes, 0, length).Replace("\r", "");
+                  foreach (String line in data.Split('\n'))
                   {
-                    string sKey = line.Substring(0, keyIndex).Trim();
-                    string sValue = line.Substring(keyIndex + 1).Trim();
+                    Console.WriteLine(line);
 
-                    if (sKey.ToLower() == "sec-websocket-key") key = sValue;
-                    else if (sKey.ToLower() == "sec-websocket-key1") key = sValue;
-                    else if (sKey.ToLower() == "sec-websocket-key2") key2 = sValue;
-                    else if (sKey.ToLower() == "host") Host = sValue;
-                    else if (sKey.ToLower() == "origin") Origin = sValue;
-                    else if (sKey.ToLower() == "sec-websocket-version") int.TryParse(sValue, out version);
+                    int keyIndex = line.IndexOf(':');
+                    // Lines without a colon, or starting with one, such as the request line, are
+                    // ignored.
+                    if (keyIndex > 0)
+                    {
+                      string sKey = line.Substring(0, keyIndex).Trim();
+                      string sValue = line.Substring(keyIndex + 1).Trim();
+
+                      if (sKey.ToLower() == "sec-websocket-key") key = sValue;
+                      else if (sKey.ToLower() == "sec-websocket-key1") key = sValue;
+                      else if (sKey.ToLower() == "sec-websocket-key2") key2 = sValue;
+                      else if (sKey.ToLower() == "host") Host = sValue;
+                      else if (sKey.ToLower() == "origin") Origin = sValue;
+                      else if (sKey.ToLower() == "sec-websocket-version") int.TryParse(sValue, out version);
+                    }
+                  }
+                  Console.WriteLine("");
+
+                  // write websocket handshake to client
+                  bool handshaken = true;
+                  uint n1, n2;
+                  if (version == 8 || version == 13)
+                  {
+                    SHA1 sha1 = new SHA1CryptoServiceProvider();
+                    // The GUID is split across literals but concatenates to one string appended to
+                    // the client key before hashing.
+                    byte[] hashBytes = sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5" + "-E914-" + "47DA-95CA-" + "C5AB0DC85" + "B11"));
+                    char[] hashChars = new char[1024];
+                    // A SHA-1 hash is 20 bytes, so count is 28 Base64 chars; the 1024-char buffer is
+                    // far larger than needed.
+                    int count = Convert.ToBase64CharArray(hashBytes, 0, hashBytes.Length, hashChars, 0);
+
+                    string header = 
+                        "HTTP/1.1 101 Switching Protocols\r\n" 
+                      + "Upgrade: websocket\r\n" 
+                      + "Connection: Upgrade\r\n" 
+                      + "Sec-WebSocket-Accept: " + new string(hashChars, 0, count) + "\r\n\r\n";
+
+                    Console.WriteLine(header);
+                    Byte[] response = Encoding.ASCII.GetBytes(header);
+
+                    ns.Write(response, 0, response.Length);
+                    ns.Flush();
+                  }
+                  else if (TryDecodeKey(key, out n1) && TryDecodeKey(key2, out n2) && length >= 8)
+                  {
+                    // assemble byte array to compute challange response
+                    byte[] skey = new byte[16];
+                    byte[] n1b = BitConverter.GetBytes(n1);
+                    byte[] n2b = BitConverter.GetBytes(n2);
+                    // BitConverter gives host byte order; reversing yields the big-endian bytes the
+                    // challenge needs on little-endian machines.
+                    Array.Reverse(n1b);
+                    Array.Reverse(n2b);
+                    n1b.CopyTo(skey, 0);
+                    n2b.CopyTo(skey, 4);
+                    // The last 8 bytes of the first read are taken as the key3 body; this assumes
+                    // the whole request, body included, arrived in one read.
+                    Array.Copy(bytes, length - 8, skey, 8, 8);
+
+                    // compute md5 response
+                    MD5 md5 = new MD5CryptoServiceProvider();
+                    Byte[] md5r = md5.ComputeHash(skey);
+
+                    // send challange response to client
+                    string header = "HTTP/1.1 101 WebSocket Protocol Handshake\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Origin: " + Origin + "\r\nSec-WebSocket-location: ws://" + Host + "/\r\n\r\n";
+                    Console.WriteLine(header);
+                    Byte[] response = new Byte[header.Length + md5r.Length];
+                    Encoding.ASCII.GetBytes(header).CopyTo(response, 0);
+                    // The header is ASCII, so header.Length equals its byte count and the hash lands
+                    // right after it.
+                    md5r.CopyTo(response, header.Length);
+
+                    ns.Write(response, 0, response.Length);
+                    ns.Flush();
+                  }
+                  else
+                  {
+                    handshaken = false;
+                  }
+
+                  // listen and echo websocket input from client
+                  bytes = new Byte[1024];
+                  // A failed handshake skips the echo loop and the connection is closed.
+                  length = handshaken ? ns.Read(bytes, 0, bytes.Length) : 0;
+                  while (length != 0)
+                  {
+                    // Each read is taken as one message. hixie-76 wraps it in a start and end marker
+                    // byte, echoed as they are. An RFC 6455 client frame, 6 bytes at the least, has a
+                    // 2, 4 or 10-byte header and a 4-byte mask before its payload; a server must not
+                    // mask, so the payload is unmasked and the header, its mask bit cleared, is moved
+                    // up over the mask.
+                    int first = 1, last = 1, skip = 0;
+                    if ((version == 8 || version == 13) && length >= 6)
+                    {
+                      int mask = (bytes[1] & 127) == 126 ? 4 : (bytes[1] & 127) == 127 ? 10 : 2;
+                      first = mask + 4;
+                      last = 0;
+                      skip = 4;
+                      for (int i = first; i < length; i++)
+                        bytes[i] ^= bytes[mask + (i - first) % 4];
+                      bytes[1] &= 127;
+                      Array.Copy(bytes, 0, bytes, skip, mask);
+                    }
+                    // With fewer bytes than the framing, an empty string is printed.
+                    string input = length >= first + last ? Encoding.UTF8.GetString(bytes, first, length - first - last) : "";
+                    Console.WriteLine(input);
+
+                    ns.Write(bytes, skip, length - skip);
+
+                    length = ns.Read(bytes, 0, bytes.Length);
                   }
                 }
-                Console.WriteLine("");
-
-                // write websocket handshake to client
-                bool handshaken = true;
-                uint n1, n2;
-                if (version == 8 || version == 13)
+                catch (IOException)
                 {
-                  SHA1 sha1 = new SHA1CryptoServiceProvider();
-                  // The GUID is split across literals but concatenates to one string appended to
-                  // the client key before hashing.
-                  byte[] hashBytes = sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5" + "-E914-" + "47DA-95CA-" + "C5AB0DC85" + "B11"));
-                  char[] hashChars = new char[1024];
-                  // A SHA-1 hash is 20 bytes, so count is 28 Base64 chars; the 1024-char buffer is
-                  // far larger than needed.
-                  int count = Convert.ToBase64CharArray(hashBytes, 0, hashBytes.Length, hashChars, 0);
-
-                  string header = 
-                      "HTTP/1.1 101 Switching Protocols\r\n" 
-                    + "Upgrade: websocket\r\n" 
-                    + "Connection: Upgrade\r\n" 
-                    + "Sec-WebSocket-Accept: " + new string(hashChars, 0, count) + "\r\n\r\n";
-
-                  Console.WriteLine(header);
-                  Byte[] response = Encoding.ASCII.GetBytes(header);
-
-                  ns.Write(response, 0, response.Length);
-                  ns.Flush();
-                }
-                else if (TryDecodeKey(key, out n1) && TryDecodeKey(key2, out n2) && length >= 8)
-                {
-                  // assemble byte array to compute challange response
-                  byte[] skey = new byte[16];
-                  byte[] n1b = BitConverter.GetBytes(n1);
-                  byte[] n2b = BitConverter.GetBytes(n2);
-                  // BitConverter gives host byte order; reversing yields the big-endian bytes the
-                  // challenge needs on little-endian machines.
-                  Array.Reverse(n1b);
-                  Array.Reverse(n2b);
-                  n1b.CopyTo(skey, 0);
-                  n2b.CopyTo(skey, 4);
-                  // The last 8 bytes of the first read are taken as the key3 body; this assumes
-                  // the whole request, body included, arrived in one read.
-                  Array.Copy(bytes, length - 8, skey, 8, 8);
-
-                  // compute md5 response
-                  MD5 md5 = new MD5CryptoServiceProvider();
-                  Byte[] md5r = md5.ComputeHash(skey);
-
-                  // send challange response to client
-                  string header = "HTTP/1.1 101 WebSocket Protocol Handshake\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Origin: " + Origin + "\r\nSec-WebSocket-location: ws://" + Host + "/\r\n\r\n";
-                  Console.WriteLine(header);
-                  Byte[] response = new Byte[header.Length + md5r.Length];
-                  Encoding.ASCII.GetBytes(header).CopyTo(response, 0);
-                  // The header is ASCII, so header.Length equals its byte count and the hash lands
-                  // right after it.
-                  md5r.CopyTo(response, header.Length);
-
-                  ns.Write(response, 0, response.Length);
-                  ns.Flush();
-                }
-                else
-                {
-                  handshaken = false;
-                }
-
-                // listen and echo websocket input from client
-                bytes = new Byte[1024];
-                // A failed handshake skips the echo loop and the connection is closed.
-                length = handshaken ? ns.Read(bytes, 0, bytes.Length) : 0;
-                while (length != 0)
-                {
-                  // Drops the first and last byte of each read, matching frames wrapped in a start
-                  // and end marker byte; with fewer than 2 bytes an empty string is printed.
-                  string input = length >= 2 ? Encoding.UTF8.GetString(bytes, 1, length - 2) : "";
-                  Console.WriteLine(input);
-
-                  // The raw bytes are echoed unchanged, framing included.
-                  ns.Write(bytes, 0, length);
-
-                  length = ns.Read(bytes, 0, bytes.Length);
+                  // A client that resets or drops the connection ends its own session, not the server.
                 }
 
                 Console.WriteLine("...Disconnected");

@@ -126,6 +126,17 @@ namespace WebSocketsEchoServer.Tests
       }
       Assert.True(server.Printed("hello"));
       Assert.True(server.Printed("second"));
+
+      // RFC 6455 frames come back unmasked: a masked "Hello", then 126 bytes behind a 16-bit length.
+      string text = new string('a', 126);
+      using (NetworkStream stream = Connect())
+      {
+        Send(stream, string.Format(Rfc6455Request, "dGhlIHNhbXBsZSBub25jZQ==", "13"));
+        Assert.Equal("\x81\x05Hello", Send(stream, "\x81\x85\x37\xFA\x21\x3D\x7F\x9F\x4D\x51\x58"));
+        Assert.Equal("\x81\x7E\0\x7E" + text, Send(stream, "\x81\xFE\0\x7E\0\0\0\0" + text));
+      }
+      Assert.True(server.Printed("Hello"));
+      Assert.True(server.Printed(text));
     }
 
     [Fact]
@@ -133,6 +144,12 @@ namespace WebSocketsEchoServer.Tests
     {
       using (NetworkStream refused = Connect())
         Assert.Equal("", Send(refused, Refused));
+      // One resets the connection after its handshake.
+      using (NetworkStream reset = Connect())
+      {
+        Send(reset, string.Format(Rfc6455Request, "dGhlIHNhbXBsZSBub25jZQ==", "13"));
+        reset.Socket.Close(0);
+      }
       for (int client = 0; client < 2; client++)
         using (NetworkStream stream = Connect())
           Assert.StartsWith("HTTP/1.1 101 Switching Protocols\r\n", Send(stream, string.Format(Rfc6455Request, "dGhlIHNhbXBsZSBub25jZQ==", "13")));
