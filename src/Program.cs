@@ -11,7 +11,7 @@ namespace WebSocketsEchoServer
   {
     static void Main(string[] args)
     {
-      TcpListener tl = new TcpListener(IPAddress.Parse("0.0.0.0"), 13000);
+      TcpListener tl = new TcpListener(IPAddress.Any, 13000);
 
       while (true)
       {
